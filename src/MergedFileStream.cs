@@ -59,7 +59,7 @@ namespace LogLib
                 // Growing mode follows the constructor flag, and the iterator is primed at once so
                 // a new component already has its first record loaded.
                 mLogRecordCollection = new LogRecordCollection(mStream, 0, mStream.Length,
-                       growing ? LogRecordCollection.GrowingMode.Growing : LogRecordCollection.GrowingMode.NotGrowing);
+                       growing ? LogRecordCollection.GrowingMode.Growing : LogRecordCollection.GrowingMode.None);
                 mIterator = mLogRecordCollection.GetIterator();
                 MoveNext();
 
@@ -548,8 +548,8 @@ namespace LogLib
 
         /// <summary>
         /// Copies from the current file up to its captured length, then continues at offset 0 of
-        /// the next file until count bytes are copied. The offset within the current file is
-        /// updated only when the request ends inside that file.
+        /// the next file until count bytes are copied or the last file ends. The offset within the
+        /// current file is updated only when the read ends inside that file.
         /// </summary>
         public int Read(byte[] buffer, int offset, int count)
         {
@@ -562,7 +562,7 @@ namespace LogLib
                 count -= countRead;
                 offset += countRead;
                 totalRead += countRead;
-                if (count == 0)
+                if (count == 0 || mCurrentFile == mFiles.Length - 1)
                 {
                     mPositionInCurrentFile += countRead;
                     break;
