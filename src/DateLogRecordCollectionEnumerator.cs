@@ -27,6 +27,7 @@ namespace LogLib
             base.Reset();
             // Current time is at the start date
             mCurPos = 0;
+            mReachedStartDate = false;
             // ToLong of the base date is 0, so this starts the current date at 0 seconds.
             mCurDate = LogDate.ToLong(LogDate.BaseDateTime);
         }
@@ -38,12 +39,6 @@ namespace LogLib
                 // The File was choosen again to reload, so the current enumerator disposed
                 return false;
             }
-            // Stops at the stream's current length.
-            if (mCurPos == mCollection.Stream.Length)
-            {
-                return false;
-            }
-
             // The previous dated line already passed the end second.
             if (mCurDate > mCollection.EndPos)
             {
@@ -53,6 +48,13 @@ namespace LogLib
             long logDateSeconds;
             while (true)
             {
+                // Stops at the stream's current length, also when the lines read so far held no
+                // dated line in range.
+                if (mCurPos == mCollection.Stream.Length)
+                {
+                    return false;
+                }
+
                 long nextPosSeconds;
                 mLine = mReader.ReadLineForward(mCollection.Stream, mCurPos, out nextPosSeconds);
                 mLinePos = mCurPos;

@@ -92,6 +92,7 @@ namespace LogLib
             // see if there is a ticks part
             if (str.Length == res.mDateTimeSize)
             {
+                res.AddDelta(delta);
                 return res;    // no ticks specified
             }
 

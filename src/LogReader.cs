@@ -2,8 +2,7 @@
  * Reads lines and their dates from an ILogStream and finds dated lines by scanning forward,
  * scanning backward or bisecting byte ranges. ReadLineForward keeps the unconsumed tail of its
  * last read in mBuffer, so consecutive calls whose startPos is the previous endPos do not re-read
- * the stream. FindLineStart and ReadDate overwrite mBuffer, and FindLineStart also clears the
- * cached tail. The date searches combine FindLineStart, ReadLineForward and LogDate.Parse, and
+ * the stream. FindLineStart and ReadDate overwrite mBuffer and clear the cached tail. The date searches combine FindLineStart, ReadLineForward and LogDate.Parse, and
  * they expect the lines at startPos and endPos to carry dates on either side of the target.
  */
 using System;
@@ -29,24 +28,17 @@ namespace LogLib
         public string ReadLineForward(ILogStream stream, long startPos, out long endPos)
         {
             // ReadLineForwardInternal returns null only when no line break fits in the buffer. The
-            // limit then doubles and mBuffer grows, keeping the bytes already read. The old buffer
-            // is marked as cached data ending at the current stream position, and startPos moves
-            // forward by the old capacity before the retry.
+            // limit then doubles, mBuffer is replaced by a larger empty one, the cache is dropped
+            // and the line is read again from startPos.
             while (true)
             {
                 string res = ReadLineForwardInternal(stream, startPos, out endPos);
                 if (res != null)
                     return res;
 
-                mBufferKnownStartPos = mReadLen * mMaxReads;
-                mBufferKnownEndPos = mBufferKnownStartPos;
-                mFileKnownStartPos = stream.Position;
-                startPos += mReadLen * mMaxReads;
+                mBufferKnownStartPos = -1;
                 mMaxReads *= 2;
-
-                byte[] newBuffer = new byte[mReadLen * mMaxReads];
-                Array.Copy(mBuffer, 0, newBuffer, 0, mReadLen * mMaxReads/2);
-                mBuffer = newBuffer;
+                mBuffer = new byte[mReadLen * mMaxReads];
             }
         }
 
@@ -221,7 +213,7 @@ namespace LogLib
                         else
                             mFileKnownStartPos = endPos;
 
-                        ReplaceNonPrintableBytes(tempPos);
+                        ReplaceNonPrintableBytes(tempPos, tempPos + strLen);
                         return Encoding.ASCII.GetString(mBuffer, tempPos, strLen);
                     }
                     else
@@ -238,6 +230,7 @@ namespace LogLib
             }
 
             endPos = -1;
+            int lineLen = 0;
             bool found = false;
             if (needToRead)
                 stream.Position = startPos;
@@ -268,9 +261,9 @@ namespace LogLib
                 {
                     // convert line-break to an string-terminator '\0'
                     if (index != 0 && mBuffer[index - 1] == '\r')
-                        mBuffer[index - 1] = 0;
+                        mBuffer[lineLen = index - 1] = 0;
                     else
-                        mBuffer[index] = 0;
+                        mBuffer[lineLen = index] = 0;
 
                     index++;
                     found = true;
@@ -293,25 +286,25 @@ namespace LogLib
 
                 // Otherwise the stream has ended, and the last line runs to the end of the stream
                 // without a line break.
-                mBuffer[countRead] = 0;
+                mBuffer[lineLen = (int)countRead] = 0;
                 endPos = startPos + countRead;
                 mBufferKnownStartPos = -1;
             }
 
             mFileKnownStartPos = endPos;
 
-            ReplaceNonPrintableBytes(0);
-            // The text is decoded as ASCII up to the first zero byte in mBuffer.
-            return Encoding.ASCII.GetString(mBuffer, 0, Array.IndexOf(mBuffer, (byte)'\0'));
+            ReplaceNonPrintableBytes(0, lineLen);
+            // The text is decoded as ASCII up to the line break, zero bytes included.
+            return Encoding.ASCII.GetString(mBuffer, 0, lineLen);
         }
 
         /// <summary>
-        /// Turns bytes below 32 into spaces from startPos up to the first zero byte, so tabs and
+        /// Turns bytes below 32 into spaces from startPos up to endPos, so tabs, zero bytes and
         /// stray CR become spaces.
         /// </summary>
-        void ReplaceNonPrintableBytes(int startPos)
+        void ReplaceNonPrintableBytes(int startPos, int endPos)
         {
-            for (int i = startPos; mBuffer[i] != 0; i++)
+            for (int i = startPos; i < endPos; i++)
             {
                 if (mBuffer[i] < 32)
                     mBuffer[i] = (byte)' ';
@@ -410,11 +403,12 @@ namespace LogLib
         /// </summary>
         public LogDate ReadDate(ILogStream stream, long pos)
         {
+            mBufferKnownStartPos = -1;
             stream.Position = pos;
             stream.Read(mBuffer, 0, DATE_BUFFER_SIZE - 1);
 
             mBuffer[DATE_BUFFER_SIZE - 1] = 0;
-            ReplaceNonPrintableBytes(0);
+            ReplaceNonPrintableBytes(0, DATE_BUFFER_SIZE - 1);
             string s = Encoding.ASCII.GetString(mBuffer, 0, DATE_BUFFER_SIZE);
 
             LogDate logDate = LogDate.Parse(s, stream.GetDelta(pos));

@@ -1,7 +1,7 @@
 /*
  * Walks a LogRecordCollection line by line with LogReader.ReadLineForward, keeping the start of
- * the current line and the start of the next one. MoveNext stops when the next start equals the
- * collection's EndPos. In GrowingDoDelay mode it instead sleeps and reads EndPos again, which then
+ * the current line and the start of the next one. MoveNext stops when the next start reaches or
+ * passes the collection's EndPos. In GrowingDoDelay mode it instead sleeps and reads EndPos again, which then
  * follows the stream length, so it waits until the file grows or loading is canceled. Current
  * either returns the line's byte range or parses the line, adding the merged-stream prefix to the
  * message. ParseLine and ParseLogRecord split a line into date, thread, level, class and message.
@@ -38,9 +38,8 @@ namespace LogLib
         public void Reset()
         {
             mCurStartPos = mCollection.StartPos;
-            // -1 differs from any real end position, so the first MoveNext does not treat the
-            // range as finished.
-            mCurEndPos = -1;
+            // Nothing is read yet, so an empty range yields no record.
+            mCurEndPos = mCollection.StartPos;
             mPrevStartPos = -1;
         }
 
@@ -54,9 +53,9 @@ namespace LogLib
                     return false;
                 }
 
-                // The end of the last line read equals EndPos only when the whole range has been
-                // consumed.
-                if (mCurEndPos != mCollection.EndPos)
+                // The end of the last line read reaches or passes EndPos once the whole range has
+                // been consumed.
+                if (mCurEndPos < mCollection.EndPos)
                 {
                     break;
                 }

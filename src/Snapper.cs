@@ -20,7 +20,7 @@ namespace LogLib
 {
   public static class Snapper
   {
-    private const string SNAP_DIR = @"c:\tmp";
+    private static readonly string SNAP_DIR = Path.IsPathRooted( @"c:\tmp" ) ? @"c:\tmp" : Path.GetTempPath();
     private static readonly object m_snapLock = new object();
     private static string m_snapFile;
     /// <summary>
