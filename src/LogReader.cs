@@ -18,7 +18,7 @@ namespace LogLib
         private static int mReadLen = 4000;
         /// <summary>
         /// mMaxReads is static and ReadLineForward doubles it when a line is longer, so the larger
-        /// limit persists for all later reads.
+        /// limit persists for all later reads of every reader.
         /// </summary>
         private static int mMaxReads = 25; // => Max log file record size: mReadLen * mMaxReads = 4000*25=100K
         private const int DATE_BUFFER_SIZE = 50;  // Should be large enough to hold the date at the start of a log line.
@@ -28,17 +28,19 @@ namespace LogLib
         public string ReadLineForward(ILogStream stream, long startPos, out long endPos)
         {
             // ReadLineForwardInternal returns null only when no line break fits in the buffer. The
-            // limit then doubles, mBuffer is replaced by a larger empty one, the cache is dropped
-            // and the line is read again from startPos.
+            // limit then doubles, the cache is dropped and the line is read again from startPos.
+            // A buffer smaller than the limit, here or in a reader made before another one raised
+            // it, grows to the limit first, keeping its cached bytes.
             while (true)
             {
+                if (mBuffer.Length < mReadLen * mMaxReads)
+                    Array.Resize(ref mBuffer, mReadLen * mMaxReads);
                 string res = ReadLineForwardInternal(stream, startPos, out endPos);
                 if (res != null)
                     return res;
 
                 mBufferKnownStartPos = -1;
                 mMaxReads *= 2;
-                mBuffer = new byte[mReadLen * mMaxReads];
             }
         }
 
@@ -446,8 +448,8 @@ namespace LogLib
         }
 
         /// <summary>
-        /// Line buffer of mReadLen * mMaxReads bytes at construction; ReadLineForward replaces it
-        /// with a larger one when a line does not fit.
+        /// Line buffer of mReadLen * mMaxReads bytes at construction; ReadLineForward enlarges it
+        /// whenever it is smaller than the current limit.
         /// </summary>
         private byte[] mBuffer = new byte[mReadLen * mMaxReads];
         private byte[] mBuffer2 = new byte[mReadLen];

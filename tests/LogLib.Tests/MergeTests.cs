@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using LogLib;
 using Xunit;
@@ -74,6 +75,23 @@ namespace LogLibTests
                     }, records);
                 Assert.Equal(2000, merged.GetDelta(TestFiles.StartOf(4)));
                 Assert.Equal(0, merged.GetDelta(0));
+            }
+        }
+
+        [Fact]
+        public void ALineOverTheLimitMergesWhole()
+        {
+            // The limit is static, so the line is made longer than whatever it is now, and the
+            // merged stream's reader is made before a component's reader raises it.
+            int limit = 4000 * (int)typeof(LogReader).GetField("mMaxReads", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string longMessage = new string('x', limit + 50000) + "END";
+            string a = TestFiles.Write("15-03-08 15:11:44,000 [1] INFO Big.One - start", "15-03-08 15:11:46,000 [1] INFO Big.One - " + longMessage, "15-03-08 15:11:48,000 [1] INFO Big.One - after");
+            string b = TestFiles.Write(Other);
+            var components = new[] { new MergeableComponent(a, "A", TimeSpan.Zero), new MergeableComponent(b, "B", TimeSpan.Zero) };
+            using (var merged = new MergedFileStream(MergedFileStream.CheckAndPrepareFilesForMerging(components), false))
+            {
+                var collection = new LogRecordCollection(merged, 0, merged.Length, LogRecordCollection.GrowingMode.None);
+                Assert.Equal(new[] { "A start", "B connected", "A " + longMessage, "B timeout", "A after" }, collection.Select(r => r.LogRecord.Message));
             }
         }
 
