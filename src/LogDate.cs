@@ -167,11 +167,13 @@ namespace LogLib
                     mTicks = ((mTicks + (delta*1000000L))%1000000000L);
                     break;
             }
-            // Example: a fraction of -200 gets (200/1000+1)*1000 = 1000 added, which gives 800.
+            // Example: a fraction of -200 at width 3 gets (200/1000+1)*1000 = 1000 added, which
+            // gives 800; at width 6, -200000 gets 1000000 added.
             if (mTicks < 0)
             {
-                // if negative, add 1000 ms (so time will go to previous second)
-                mTicks += (-mTicks/1000L + 1L)*1000L;
+                // if negative, add 1 s at the fraction's width (so time will go to previous second)
+                long modulus = (long)Math.Pow(10, mTicksSize);
+                mTicks += (-mTicks/modulus + 1L)*modulus;
             }
         }
 

@@ -63,10 +63,12 @@ namespace LogLib
             errorMessage = null;
             try
             {
-                // This stream is not closed here: on success the returned collection reads from
-                // it, and on failure the inner overload closes it.
+                // On success the returned collection reads from this stream. When the inner
+                // overload throws it closes the stream; when it returns null it is closed here.
                 FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 col = CreateLogRecordCollection(stream, dateFrom, dateTo, out errorMessage);
+                if (col == null)
+                    stream.Close();
             }
             catch (Exception)
             {

@@ -41,6 +41,7 @@ namespace LogLib
             // Nothing is read yet, so an empty range yields no record.
             mCurEndPos = mCollection.StartPos;
             mPrevStartPos = -1;
+            mIsDisposed = false;
         }
 
         public bool MoveNext()

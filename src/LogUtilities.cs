@@ -24,9 +24,11 @@ namespace LogLib
         /// </summary>
         public static long GetFreeMemory()
         {
-            PerformanceCounter perfCounter = new PerformanceCounter("Memory", "Available Bytes");
-            long freeMemory = Convert.ToInt64(perfCounter.NextValue());
-            return freeMemory / 1024 / 1024;
+            using (PerformanceCounter perfCounter = new PerformanceCounter("Memory", "Available Bytes"))
+            {
+                long freeMemory = Convert.ToInt64(perfCounter.NextValue());
+                return freeMemory / 1024 / 1024;
+            }
         }
 
         /// <summary>
@@ -45,14 +47,14 @@ namespace LogLib
 
         /// <summary>
         /// Cuts the path after its last separator and drops that separator unless what remains is a
-        /// root. For example, C:\logs\a.txt gives C:\logs, and C:\a.txt gives C:\.
+        /// root. For example, C:\logs\a.txt gives C:\logs, C:\a.txt gives C:\, and a.txt gives "".
         /// </summary>
         public static string RemoveLastLevelOrFileName(string path)
         {
             int index = path.Substring(0, path.Length).LastIndexOfAny(new char[] { '/', '\\' });
             path = path.Substring(0, index + 1);
 
-            if (!IsRoot(path))
+            if (path.Length > 0 && !IsRoot(path))
                 path = path.Remove(path.Length - 1);
             return path;
         }

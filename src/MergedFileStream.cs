@@ -533,12 +533,23 @@ namespace LogLib
         {
             IList<FileData> fileDatas = new List<FileData>();
 
-            foreach (string file in files)
+            try
             {
-                FileData fd = new FileData(file, Length);
-                fileDatas.Add(fd);
+                foreach (string file in files)
+                {
+                    FileData fd = new FileData(file, Length);
+                    fileDatas.Add(fd);
 
-                Length += fd.Length;
+                    Length += fd.Length;
+                }
+            }
+            catch (Exception)
+            {
+                // A file that cannot be opened fails the whole stream, so the files already opened
+                // are closed.
+                foreach (FileData fd in fileDatas)
+                    fd.Stream.Close();
+                throw;
             }
 
             mFiles = fileDatas.ToArray();

@@ -7,6 +7,7 @@
  * write, which also creates or truncates the file; later writes append.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -25,9 +26,10 @@ namespace LogLib
     private static string m_snapFile;
     /// <summary>
     /// Keyed by SynchronizationContext.Current at registration; SetLogger on a thread with no
-    /// current context passes a null key, which Dictionary rejects with ArgumentNullException.
+    /// current context passes a null key, which the dictionary rejects with ArgumentNullException.
+    /// It is concurrent, as Snap reads it without the lock.
     /// </summary>
-    private static readonly IDictionary<SynchronizationContext, Logger> m_loggers = new Dictionary<SynchronizationContext, Logger>();
+    private static readonly IDictionary<SynchronizationContext, Logger> m_loggers = new ConcurrentDictionary<SynchronizationContext, Logger>();
 
     /// <summary>
     /// Per thread: true when the last piece written on this thread ended in "\n", so the next piece
@@ -207,9 +209,9 @@ namespace LogLib
 
     private static bool isEnabled()
     {
-      // Stack<T> enumerates from the top down, so Last() returns the earliest value still pushed:
-      // after Enable(false) and a nested Enable(true), output stays off.
-      return Enablings.Count == 0 || Enablings.Last();
+      // The innermost scope still open decides: after Enable(true) and a nested Enable(false),
+      // output is off until the nested scope is disposed.
+      return Enablings.Count == 0 || Enablings.Peek();
     }
 
     public enum LoggingLevel

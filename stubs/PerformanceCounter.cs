@@ -6,7 +6,7 @@ using System.IO;
 
 namespace System.Diagnostics
 {
-    internal class PerformanceCounter
+    internal class PerformanceCounter : IDisposable
     {
         public PerformanceCounter(string categoryName, string counterName)
         {
@@ -26,6 +26,11 @@ namespace System.Diagnostics
                     return long.Parse(line.Substring("MemAvailable:".Length).Replace("kB", "").Trim()) * 1024f;
             }
             throw new InvalidOperationException("MemAvailable is not in /proc/meminfo.");
+        }
+
+        // Nothing stays open between reads, so there is nothing to release.
+        public void Dispose()
+        {
         }
 
         private readonly string mCategoryName;

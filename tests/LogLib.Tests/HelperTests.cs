@@ -141,6 +141,7 @@ namespace LogLibTests
             Assert.Equal("/var/logs", LogUtilities.RemoveLastLevelOrFileName("/var/logs/a.txt"));
             Assert.Equal(@"C:\", LogUtilities.RemoveLastLevelOrFileName(@"C:\a.txt"));
             Assert.Equal("/", LogUtilities.RemoveLastLevelOrFileName("/a.txt"));
+            Assert.Equal("", LogUtilities.RemoveLastLevelOrFileName("a.txt"));
 
             Assert.True(LogUtilities.IsRoot("/"));
             Assert.True(LogUtilities.IsRoot("d:/"));

@@ -50,6 +50,7 @@ namespace LogLibTests
             // A negative delta borrows from the second.
             LogDate shifted = LogDate.Parse("15-03-08 15:11:44,100", -200);
             Assert.Equal("15-03-08 15:11:43,900", shifted.ToString());
+            Assert.Equal("15-03-08 15:11:43.900000", LogDate.Parse("15-03-08 15:11:44.100000", -200).ToString());
 
             // Two fraction digits are not added to the date but still order equal dates.
             LogDate twelve = LogDate.Parse("15-03-08 15:11:44,12", 0);

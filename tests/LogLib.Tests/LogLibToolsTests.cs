@@ -39,11 +39,16 @@ namespace LogLibTests
                 Assert.Equal(expected, TestFiles.Messages(LogLibTools.CreateLogRecordCollection(stream, TestFiles.At(45), TestFiles.At(47), out error)));
             }
 
-            Assert.Null(LogLibTools.CreateLogRecordCollection(fileName, TestFiles.At(50), TestFiles.At(59), out error));
+            // A file that gives no collection is closed again, so it can be opened unshared.
+            string other = TestFiles.Write(TestFiles.Sample);
+            Assert.Null(LogLibTools.CreateLogRecordCollection(other, TestFiles.At(50), TestFiles.At(59), out error));
             Assert.EndsWith("outside the given range", error);
+            new FileStream(other, FileMode.Open, FileAccess.Read, FileShare.None).Close();
 
-            Assert.Null(LogLibTools.CreateLogRecordCollection(TestFiles.Write("no dates"), TestFiles.At(0), TestFiles.At(59), out error));
+            string noDates = TestFiles.Write("no dates");
+            Assert.Null(LogLibTools.CreateLogRecordCollection(noDates, TestFiles.At(0), TestFiles.At(59), out error));
             Assert.Equal("no dates", error);
+            new FileStream(noDates, FileMode.Open, FileAccess.Read, FileShare.None).Close();
         }
 
         [Fact]
