@@ -55,10 +55,10 @@ namespace LogLib
                     return false;
                 }
 
-                long nextPosSeconds;
-                mLine = mReader.ReadLineForward(mCollection.Stream, mCurPos, out nextPosSeconds);
+                long nextPos;
+                mLine = mReader.ReadLineForward(mCollection.Stream, mCurPos, out nextPos);
                 mLinePos = mCurPos;
-                mCurPos = nextPosSeconds;
+                mCurPos = nextPos;
 
                 // Empty lines are skipped, even inside the range.
                 if (mLine.Length == 0)   // empty line

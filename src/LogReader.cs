@@ -246,10 +246,10 @@ namespace LogLib
                 if (!needToRead)
                 {
                     // copyIndex is the number of cached bytes already at the buffer start;
-                    // mBuffer2 receives just enough to complete the first chunk.
+                    // mChunkBuffer receives just enough to complete the first chunk.
                     int copyIndex = (int)(stream.Position - startPos);
-                    lenRead = copyIndex + stream.Read(mBuffer2, 0, mReadLen - copyIndex);
-                    Array.Copy(mBuffer2, 0, mBuffer, copyIndex, lenRead);
+                    lenRead = copyIndex + stream.Read(mChunkBuffer, 0, mReadLen - copyIndex);
+                    Array.Copy(mChunkBuffer, 0, mBuffer, copyIndex, lenRead);
                     needToRead = true;
                 }
                 else
@@ -452,7 +452,7 @@ namespace LogLib
         /// whenever it is smaller than the current limit.
         /// </summary>
         private byte[] mBuffer = new byte[mReadLen * mMaxReads];
-        private byte[] mBuffer2 = new byte[mReadLen];
+        private byte[] mChunkBuffer = new byte[mReadLen];
 
         /// <summary>
         /// Cache left by the previous forward read: the buffer range of unconsumed bytes and the

@@ -88,11 +88,11 @@ namespace LogLib
         var buffer = new byte[2000];
         // Read may return fewer than 40 bytes, so only bytesRead bytes are decoded.
         var bytesRead = mergedFileStream.Read( buffer, 0, 40 );
-        var x = Encoding.ASCII.GetString( buffer, 0, bytesRead );
+        var text = Encoding.ASCII.GetString( buffer, 0, bytesRead );
 
         mergedFileStream.Position = 119;
         bytesRead = mergedFileStream.Read( buffer, 0, 200 );
-        x = Encoding.ASCII.GetString( buffer, 0, bytesRead );
+        text = Encoding.ASCII.GetString( buffer, 0, bytesRead );
       }
 
       File.Delete( log1 );
