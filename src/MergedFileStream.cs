@@ -637,12 +637,12 @@ namespace LogLib
             if (i < mFiles.Length)
             {
                 fileIndex = i;
-                positionInFile = globalPosition - mFiles[mCurrentFile].StartPosition;
+                positionInFile = globalPosition - mFiles[fileIndex].StartPosition;
             }
             else
             {
                 fileIndex = i - 1;
-                positionInFile = mFiles[mCurrentFile].Length;
+                positionInFile = mFiles[fileIndex].Length;
             }
         }
 
