@@ -98,8 +98,7 @@ namespace LogLib
         {
             get
             {
-                LogRecord record = ParseLine(mLine, mCollection.Stream.GetDelta(mLinePos));
-                return new VirtualLogRecord { LogRecord = record };
+                return new VirtualLogRecord { LogRecord = ParseLine(mLine, mCollection.Stream.GetDelta(mLinePos)) };
             }
         }
 

@@ -123,16 +123,12 @@ namespace LogLib
                     // that line forward gives the position just after it, which becomes the
                     // exclusive end.
                     long startOfLaterLine = logReader.FindLineWithSmallerOrEqualDate(stream, pos, endPos, dateTo);
-                    long nextPos;
-                    logReader.ReadLineForward(stream, startOfLaterLine, out nextPos);
-                    endPos = nextPos;
+                    logReader.ReadLineForward(stream, startOfLaterLine, out endPos);
                 }
                 else
                 {
-                    long nextPos;
                     // The range ends just after the last dated line.
-                    logReader.ReadLineForward(stream, endPos, out nextPos);
-                    endPos = nextPos;
+                    logReader.ReadLineForward(stream, endPos, out endPos);
                 }
                 col = new LogRecordCollection(stream, startPos, endPos, LogRecordCollection.GrowingMode.None);
             }

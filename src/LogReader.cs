@@ -413,9 +413,7 @@ namespace LogLib
             ReplaceNonPrintableBytes(0, DATE_BUFFER_SIZE - 1);
             string s = Encoding.ASCII.GetString(mBuffer, 0, DATE_BUFFER_SIZE);
 
-            LogDate logDate = LogDate.Parse(s, stream.GetDelta(pos));
-
-            return logDate;
+            return LogDate.Parse(s, stream.GetDelta(pos));
         }
 
         /// <summary>
@@ -423,8 +421,7 @@ namespace LogLib
         /// </summary>
         static bool DetectDate(string line)
         {
-            LogDate logDate = LogDate.Parse(line, 0);
-            return logDate != null;
+            return LogDate.Parse(line, 0) != null;
         }
 
         /// <summary>

@@ -122,9 +122,7 @@ namespace LogLib
         // m_snapFile.
         lock ( m_snapLock )
         {
-          var timestamp = DateTime.Now;
-
-          string now = timestamp.ToString( "yyMMdd-HHmmss.fff" );
+          string now = DateTime.Now.ToString( "yyMMdd-HHmmss.fff" );
           var fileMode = FileMode.Append;
 
           if ( m_snapFile == null )
