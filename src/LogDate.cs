@@ -63,7 +63,7 @@ namespace LogLib
                 if (str.Length >= format.Length)
                 {
                     string substr = str.Substring(0, format.Length);
-                    if (DateTime.TryParseExact(substr, DateTimeFormats[i],
+                    if (DateTime.TryParseExact(substr, format,
                                                null, System.Globalization.DateTimeStyles.None, out dt))
                     {
                         break;
@@ -198,8 +198,7 @@ namespace LogLib
         public static long ToLong(DateTime dt)
         {
             // Whole seconds since BaseDateTime, truncated; dates before 2001 give negative values.
-            long result = (long) (dt - BaseDateTime).TotalSeconds;
-            return result;
+            return (long) (dt - BaseDateTime).TotalSeconds;
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ namespace LogLib
         /// </summary>
         public static string RemoveLastLevelOrFileName(string path)
         {
-            int index = path.Substring(0, path.Length).LastIndexOfAny(new char[] { '/', '\\' });
+            int index = path.LastIndexOfAny(new char[] { '/', '\\' });
             path = path.Substring(0, index + 1);
 
             if (path.Length > 0 && !IsRoot(path))
